@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 
 namespace Cylarex.Ralritec.SecureFrontia2.DB
 {
@@ -34,5 +37,28 @@ namespace Cylarex.Ralritec.SecureFrontia2.DB
 
         /// <summary> パラメータ方向 </summary>
         public ParamDirection direction;
+    }
+
+    /// <summary> データベースのパラメータ一覧 </summary>
+    public class DBParam : List<Parameter>
+    {
+        /// <summary> パラメータを追加する </summary>
+        public void Add(string name, object value, ParamDirection direction)
+        {
+            this.Add(new Parameter { name = name, value = value, direction = direction });
+        }
+
+        /// <summary>
+        /// SqlClientのパラメータに変換する。DataTableの値はテーブル値パラメータになる
+        /// </summary>
+        internal SqlParameter[] ToSqlParameters()
+        {
+            return this.Select(p => new SqlParameter(p.name, p.value)
+            {
+                Direction = p.direction == ParamDirection.Output ? ParameterDirection.Output
+                    : p.direction == ParamDirection.InputOutput ? ParameterDirection.InputOutput
+                    : ParameterDirection.Input
+            }).ToArray();
+        }
     }
 }
