@@ -66,10 +66,8 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
         /// </summary>
         public ErrLogFile(string path, string fileNameHedder)
         {
-            // Only the prefix is kept here; the path argument is ignored and the working directory
-            // is used instead.
             this.fileNameHedder = fileNameHedder;
-            this.setFilePath(Directory.GetCurrentDirectory());
+            this.setFilePath(path);
         }
 
         /// <summary>
@@ -80,7 +78,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
             // A non-empty name switches setFilePath to the "<name>0.log"/"<name>1.log" pattern and
             // drops the prefix.
             this.assign_filename = fileName;
-            this.setFilePath(Directory.GetCurrentDirectory());
+            this.setFilePath(path);
             // The size is set after the paths, so it only affects rotation, not file naming.
             _maxFileSize = fileSize;
         }

@@ -328,7 +328,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
                     var j = 0;
 
                     //配列サイズが多い場合は後半をXOR演算する
-                    for (var i = newSize; i < bytes.Length; i++)
+                    for (var i = 0; i < bytes.Length; i++)
                     {
                         newBytes[j++] ^= bytes[i];
 

@@ -160,8 +160,8 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
 
             try
             {
-                // Same rule as in CodingAesGcm: short input is zero-padded, and for long input
-                // only the bytes past newSize are XORed in, so the leading bytes are discarded.
+                // Same rule as in CodingAesGcm: short input is zero-padded, and long input is
+                // folded by XORing every byte in, wrapping around every newSize bytes.
                 if (bytes.Length <= newSize)
                 {
                     //配列サイズが足りなかったら前半に値を入れる
@@ -175,7 +175,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
                     var j = 0;
 
                     //配列サイズが多い場合は後半をXOR演算する
-                    for (var i = newSize; i < bytes.Length; i++)
+                    for (var i = 0; i < bytes.Length; i++)
                     {
                         newBytes[j++] ^= bytes[i];
 
