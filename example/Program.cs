@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Cylarex.Ralritec.SecureFrontia2.IO;
 using Cylarex.Ralritec.SecureFrontia2.Security;
@@ -23,15 +24,10 @@ namespace Example
             aes.AesGcmEncrypt(new FileInfo(file), new FileInfo(file + ".enc"));
             aes.AesGcmDecrypt(new FileInfo(file + ".enc"), new FileInfo(file + ".dec"));
             Console.WriteLine("AES-GCM file: " + file + ".enc -> " + file + ".dec, same: "
-                + (Convert.ToBase64String(File.ReadAllBytes(file)) == Convert.ToBase64String(File.ReadAllBytes(file + ".dec"))));
+                + File.ReadAllBytes(file).SequenceEqual(File.ReadAllBytes(file + ".dec")));
 
-            CodingDes des = new CodingDes("example!", "12345678");
-            byte[] desBytes = des.EncryptByte(Encoding.UTF8.GetBytes(text));
-            Console.WriteLine("DES: " + Convert.ToBase64String(desBytes) + " -> " + Encoding.UTF8.GetString(des.DecryptByte(desBytes)));
-
-            CodingTripleDes tripleDes = new CodingTripleDes("example triple des key!!", "12345678");
-            byte[] tripleDesBytes = tripleDes.EncryptByte(Encoding.UTF8.GetBytes(text));
-            Console.WriteLine("3DES: " + Convert.ToBase64String(tripleDesBytes) + " -> " + Encoding.UTF8.GetString(tripleDes.DecryptByte(tripleDesBytes)));
+            RoundTrip("DES", new CodingDes("example!", "12345678"), text);
+            RoundTrip("3DES", new CodingTripleDes("example triple des key!!", "12345678"), text);
 
             new ErrLogFile().WriteLog(text);
             Console.WriteLine("ErrLogFile: err0.log in " + Directory.GetCurrentDirectory());
@@ -46,6 +42,13 @@ namespace Example
 
             new LocalAPLog().WriteApLog(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), "0001", "D120", "1", text, server, "SecureFrontia", "sa", "password");
             Console.WriteLine("LocalAPLog: APControllLog.txt pending " + File.Exists("APControllLog.txt"));
+        }
+
+        /// <summary> Encrypts the text with DES or Triple DES and decrypts it again </summary>
+        private static void RoundTrip(string name, CodingDes des, string text)
+        {
+            byte[] encrypted = des.EncryptByte(Encoding.UTF8.GetBytes(text));
+            Console.WriteLine(name + ": " + Convert.ToBase64String(encrypted) + " -> " + Encoding.UTF8.GetString(des.DecryptByte(encrypted)));
         }
     }
 }

@@ -23,6 +23,7 @@ namespace Security.Tests
         private const string FileName = "APControllLog.txt";
         private const string DateTimeText = "2026/12/01 09:30:00";
         private readonly string previousDirectory = Directory.GetCurrentDirectory();
+        private readonly int port;
         private readonly string server;
 
         public LocalAPLogTests()
@@ -31,7 +32,8 @@ namespace Security.Tests
             // A port that was free a moment ago: nothing listens there until a test starts the stand-in.
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            server = "127.0.0.1," + ((IPEndPoint)listener.LocalEndpoint).Port;
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            server = "127.0.0.1," + port;
             listener.Stop();
         }
 
@@ -87,7 +89,7 @@ namespace Security.Tests
 
             // The pool holds the failed connect for a few seconds, as a later process would not.
             SqlConnection.ClearAllPools();
-            TdsServer database = new TdsServer(int.Parse(server.Split(',')[1]));
+            TdsServer database = new TdsServer(port);
             new Thread(database.Run) { IsBackground = true }.Start();
             try
             {
