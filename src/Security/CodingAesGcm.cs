@@ -167,7 +167,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
             try
             {
                 using (Stream encryptedStream = input.OpenRead())
-                using (Stream decryptedStream = output.OpenWrite())
+                using (Stream decryptedStream = output.Open(FileMode.Create, FileAccess.Write))
                 {
                     int bytesRead;
                     byte[] data;
@@ -276,7 +276,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
             try
             {
                 using (Stream inputStream = input.OpenRead())
-                using (Stream outputStream = output.OpenWrite())
+                using (Stream outputStream = output.Open(FileMode.Create, FileAccess.Write))
                 {
                     // A 4-byte buffer-size header lets the decryptor read the same chunk
                     // boundaries. The decrypt side must use the same chunk layout.

@@ -45,11 +45,13 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void FileLargerThanOneChunkRoundTrips()
+        public void FileLargerThanOneChunkRoundTripsOverLongerOldFiles()
         {
             string dir = TempDir.Create();
             byte[] content = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
             File.WriteAllBytes(Path.Combine(dir, "plain"), content);
+            File.WriteAllBytes(Path.Combine(dir, "enc"), new byte[1000]);
+            File.WriteAllBytes(Path.Combine(dir, "dec"), new byte[1000]);
             CodingAesGcm aes = new CodingAesGcm("key");
 
             aes.AesGcmEncrypt(new FileInfo(Path.Combine(dir, "plain")), new FileInfo(Path.Combine(dir, "enc")), 16);
