@@ -20,8 +20,9 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
         public CodingTripleDes(byte[] bytKey, byte[] bytIV)
         {
             // The Triple DES provider's default key is 24 bytes and its IV is 8 bytes, so inputs
-            // are folded to those sizes.
-            _key = ResizeBytesArray(bytKey, triple_des.Key.Length);
+            // are folded to those sizes. A key of 8 bytes or fewer would leave subkeys two and
+            // three both zero, which the provider rejects as weak, so it takes a 16-byte key.
+            _key = ResizeBytesArray(bytKey, bytKey.Length <= 8 ? 16 : triple_des.Key.Length);
             _iv = ResizeBytesArray(bytIV, triple_des.IV.Length);
         }
 
@@ -32,7 +33,8 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
         /// </summary>
         public CodingTripleDes(string strKey, string strIV)
         {
-            _key = ResizeBytesArray(Encoding.UTF8.GetBytes(strKey), triple_des.Key.Length);
+            _key = ResizeBytesArray(Encoding.UTF8.GetBytes(strKey),
+                Encoding.UTF8.GetByteCount(strKey) <= 8 ? 16 : triple_des.Key.Length);
             _iv = ResizeBytesArray(Encoding.UTF8.GetBytes(strIV), triple_des.IV.Length);
         }
 
