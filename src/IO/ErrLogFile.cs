@@ -137,7 +137,8 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
                         sw.WriteLine(logMessage);
                     }
                 }
-                catch                 {
+                catch
+                {
                     //ログ書込み失敗時は何事もなかったのように振る舞う
                 }
             }
