@@ -140,7 +140,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
             lock (this.obj)
             {
                 //ファイルの作成
-                string stupFile = Path.Combine(Directory.GetCurrentDirectory(), FILE_NAME);
+                string logFilePath = Path.Combine(Directory.GetCurrentDirectory(), FILE_NAME);
 
                 try
                 {
@@ -149,9 +149,9 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
                     xDoc.XmlResolver = null;
 
                     //XMLの取得　ファイルが暗号化してあるのでファイルを読み込んで復号して使う
-                    if (File.Exists(stupFile) == true)
+                    if (File.Exists(logFilePath) == true)
                     {
-                        byte[] encXml = File.ReadAllBytes(stupFile);
+                        byte[] encXml = File.ReadAllBytes(logFilePath);
                         // A tampered file or one written under another key fails the GCM tag check
                         // here and goes to the catch, which archives the file.
                         encXml = aes.AesGcmDecrypt(encXml);
@@ -190,7 +190,7 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
                         //DB処理失敗時の処理
                         string xml = this.GetXmlDocString(xDoc);
                         byte[] encXml = aes.AesGcmEncrypt(Encoding.UTF8.GetBytes(xml));
-                        File.WriteAllBytes(stupFile, encXml);
+                        File.WriteAllBytes(logFilePath, encXml);
                     }
                     else
                     {
@@ -205,28 +205,28 @@ namespace Cylarex.Ralritec.SecureFrontia2.IO
                     {
                         //処理に失敗した場合の処理を行う
                         //書き込み終了後、前回の処理が失敗ファイルの値を上書きしないように、リネームする
-                        if (File.Exists(stupFile))
+                        if (File.Exists(logFilePath))
                         {
-                            File.Copy(stupFile, stupFile + "_" + DateTime.Now.ToString("yyyyMMddHHmmss"));
-                            File.Delete(stupFile);
+                            File.Copy(logFilePath, logFilePath + "_" + DateTime.Now.ToString("yyyyMMddHHmmss"));
+                            File.Delete(logFilePath);
                         }
 
-                        XmlDocument docl = new XmlDocument();
-                        docl.AppendChild(docl.CreateXmlDeclaration("1.0", "UTF-8", ""));
-                        docl.AppendChild(docl.CreateNode(XmlNodeType.Element, "root", ""));
+                        XmlDocument newDoc = new XmlDocument();
+                        newDoc.AppendChild(newDoc.CreateXmlDeclaration("1.0", "UTF-8", ""));
+                        newDoc.AppendChild(newDoc.CreateNode(XmlNodeType.Element, "root", ""));
 
                         // The new file starts with only the current record, and earlier records
                         // remain only in the renamed copy.
-                        XmlNode newNode = this.MakeNewNode(docl, dateTime, personCode, screenNo, workNo, keyData);
+                        XmlNode newNode = this.MakeNewNode(newDoc, dateTime, personCode, screenNo, workNo, keyData);
 
-                        XmlNode rootNode = docl.SelectSingleNode("root");
+                        XmlNode rootNode = newDoc.SelectSingleNode("root");
 
                         rootNode.AppendChild(newNode);
 
-                        string xml = this.GetXmlDocString(docl);
+                        string xml = this.GetXmlDocString(newDoc);
                         byte[] encXml = aes.AesGcmEncrypt(Encoding.UTF8.GetBytes(xml));
 
-                        File.WriteAllBytes(stupFile, encXml);
+                        File.WriteAllBytes(logFilePath, encXml);
                     }
                     catch
                     {
