@@ -32,10 +32,8 @@ namespace Cylarex.Ralritec.SecureFrontia2.Security
         /// iv:string型の配列
         /// </summary>
         public CodingTripleDes(string strKey, string strIV)
+            : this(Encoding.UTF8.GetBytes(strKey), Encoding.UTF8.GetBytes(strIV))
         {
-            _key = ResizeBytesArray(Encoding.UTF8.GetBytes(strKey),
-                Encoding.UTF8.GetByteCount(strKey) <= 8 ? 16 : triple_des.Key.Length);
-            _iv = ResizeBytesArray(Encoding.UTF8.GetBytes(strIV), triple_des.IV.Length);
         }
 
         /// <summary>
